@@ -1,0 +1,11 @@
+namespace Bririvia.TobiiCalibration
+{
+    /// <summary>
+    /// KeyPress advances a calibration point on a key press, TimeElapsed after a delay.
+    /// </summary>
+    public enum PointCalibrationStartModes
+    {
+        KeyPress = 0,
+        TimeElapsed = 1
+    }
+}
