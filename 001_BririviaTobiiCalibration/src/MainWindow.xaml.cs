@@ -324,7 +324,7 @@ namespace Bririvia.TobiiCalibration
                 else if (this.CalibrationViewCanvas.Visibility == Visibility.Visible)
                 {
                     //キャリブレーション点表示ビュー表示中に任意のキーが押された場合
-                    if (m_calibrationPointMoveAnimation == null && m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.Manual)
+                    if (m_calibrationPointMoveAnimation == null && m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.KeyPress)
                     {
                         //キャリブレーション点の移動アニメーション中でなく、キャリブレーション点の探知開始が手動設定の場合はキャリブレーション点探知を開始する
                         this.StartPointCalibration();
@@ -459,7 +459,7 @@ namespace Bririvia.TobiiCalibration
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
                 //キャリブレーションを開始した場合
-                if (e.Reslt == TobiiGazeErrorCodes.OK)
+                if (e.Reslt == TobiiGazeErrorCodes.SUCCESS)
                 {
                     //キャリブレーションが正常に開始した場合は目線位置探知を開始する
                     m_calibrater.StartEyeTracking();
@@ -499,7 +499,7 @@ namespace Bririvia.TobiiCalibration
         private void TobiiCalibrater_PointCaribrationCompleted(object sender, TobiiAsyncResultEventArgs e)
         {
             //キャリブレーション点の探知が終了した場合
-            if (e.Reslt == TobiiGazeErrorCodes.OK)
+            if (e.Reslt == TobiiGazeErrorCodes.SUCCESS)
             {
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
@@ -558,7 +558,7 @@ namespace Bririvia.TobiiCalibration
             //キャリブレーションの試行結果に応じてメッセージを表示
             if (m_calibrationResult.HasValue)
             {
-                if (m_calibrationResult.Value == TobiiGazeErrorCodes.OK)
+                if (m_calibrationResult.Value == TobiiGazeErrorCodes.SUCCESS)
                 {
                     this.SuccessMessage.Visibility = Visibility.Visible;
                     this.FailedMessage.Visibility = Visibility.Collapsed;
