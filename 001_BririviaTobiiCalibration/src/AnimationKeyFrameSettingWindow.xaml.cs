@@ -24,12 +24,17 @@ namespace Bririvia.TobiiCalibration
 
         private void AcceptButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            // All three fields are parsed before DialogResult is set, so text that does not parse
-            // leaves the dialog open.
-            m_keyframe.TimeInSecond = Double.Parse(TimeTextBox.Text);
+            // All three fields are parsed before any is stored or DialogResult is set, so text that
+            // does not parse leaves the dialog open and the keyframe unchanged.
+            double time, ratio, angle;
+            if (!Double.TryParse(TimeTextBox.Text, out time) || !Double.TryParse(RatioTextBox.Text, out ratio) || !Double.TryParse(AngleTextBox.Text, out angle))
+            {
+                return;
+            }
+            m_keyframe.TimeInSecond = time;
             // Entered percent back to a factor: 150 becomes 1.5.
-            m_keyframe.Scale = Double.Parse(RatioTextBox.Text) / 100;
-            m_keyframe.Angle = Double.Parse(AngleTextBox.Text);
+            m_keyframe.Scale = ratio / 100;
+            m_keyframe.Angle = angle;
 
             this.DialogResult = true;
             e.Handled = true;

@@ -235,6 +235,37 @@ namespace Bririvia.TobiiCalibration
             e.Handled = true;
         }
 
+        /// <summary>
+        /// キーフレームのダブルクリックで、その値を編集するダイアログを開く。
+        /// </summary>
+        private void AnimationTimeLineListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            var keyFrame = AnimationTimeLineListBox.SelectedItem as CalibrationPointAnimationKeyFrame;
+            if (keyFrame == null)
+            {
+                return;
+            }
+
+            var window = new AnimationKeyFrameSettingWindow(keyFrame) { Owner = this };
+            if (window.ShowDialog() == true)
+            {
+                // The time may have changed, so both lists are put back in time order; OrderBy is
+                // stable, so frames with equal times keep their order.
+                var selectedAnimation = (CalibrationPointAnimationSetting)AnimationListBox.SelectedItem;
+                var sorted = selectedAnimation.KeyFrames.OrderBy(f => f.TimeInSecond).ToList();
+                selectedAnimation.KeyFrames.Clear();
+                selectedAnimation.KeyFrames.AddRange(sorted);
+                m_keyFrames.Clear();
+                foreach (var f in sorted)
+                {
+                    m_keyFrames.Add(f);
+                }
+                UpdateCurrentTime();
+            }
+
+            e.Handled = true;
+        }
+
         private void TimeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             UpdateCurrentTime();
