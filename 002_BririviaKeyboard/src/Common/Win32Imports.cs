@@ -50,6 +50,19 @@ namespace Bririvia.Keyboard.Common
 		[DllImport("user32.dll")]
 		public static extern IntPtr WindowFromPoint(POINT point);
 
+		public const int WM_COPYDATA = 0x004A;
+
+		/// <summary>
+		/// WM_COPYDATA の lParam が指すデータ。
+		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
+		public struct COPYDATASTRUCT
+		{
+			public IntPtr dwData;
+			public int cbData;
+			public IntPtr lpData;
+		}
+
 		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		public static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
 

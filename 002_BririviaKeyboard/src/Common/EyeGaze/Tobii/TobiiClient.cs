@@ -63,11 +63,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 		/// </summary>
 		public bool CanCalibrateOnBririviaCalibration
 		{
-			get
-			{
-				string folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-				return IsConnected && File.Exists(Path.Combine(folder, "bririviaCalibration.exe"));
-			}
+			get { return IsConnected && File.Exists(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "bririviaCalibration.exe")); }
 		}
 
 		public override bool CanCalibrate
