@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Bririvia.Keyboard.Common.EyeGaze;
 using Bririvia.Keyboard.Common.EyeGaze.TM5;
 using Bririvia.Keyboard.Common.EyeGaze.Tobii;
@@ -53,7 +54,7 @@ namespace Bririvia.Tests
         }
 
         [Fact]
-        public void TM5ClientReadsGazeCalibratesAndSeesTheServerClose()
+        public async Task TM5ClientReadsGazeCalibratesAndSeesTheServerClose()
         {
             using (var server = new Tm5GazeServer(0, new[] { new[] { 0.25, 0.75 }, new[] { 0.5, 0.125 } }))
             {
@@ -68,9 +69,9 @@ namespace Bririvia.Tests
                 Assert.Equal(new[] { 0.5, 0.125 }, new[] { second.X, second.Y });
 
                 Assert.True(client.CanCalibrateWithOnePoint);
-                var calibration = client.CalibrateEyeDeviceWithOnePoint();
-                Assert.True(calibration.Wait(TimeSpan.FromSeconds(5)));
-                Assert.True(calibration.Result);
+                Task<bool> calibration = client.CalibrateEyeDeviceWithOnePoint();
+                Assert.Same(calibration, await Task.WhenAny(calibration, Task.Delay(TimeSpan.FromSeconds(5))));
+                Assert.True(await calibration);
 
                 server.Dispose();
                 Assert.Equal(ConnectionStates.Disconnected, events.NextState());

@@ -22,6 +22,8 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 			try
 			{
 				m_calibrater.Connect();
+				// 視線は接続を知らせてから届くように、知らせた後で追跡を始める
+				OnReportConnectionResult(ConnectionStates.Connected);
 				m_calibrater.StartEyeTracking();
 			}
 			catch (Exception ex) when (ex is TobiiException || ex is DllNotFoundException)
@@ -30,9 +32,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 				m_calibrater.Dispose();
 				m_calibrater = null;
 				OnReportConnectionResult(ConnectionStates.Failed);
-				return;
 			}
-			OnReportConnectionResult(ConnectionStates.Connected);
 		}
 
 		public override void Disconnect()
