@@ -65,7 +65,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 				m_isEyeInputEnabled = value;
 				if (!value && m_indicatorWindow != null)
 				{
-					StopCount();
+					m_indicatorWindow.StopCountAnimation();
 					if (HideEyePointerOnEyeInputDisabled)
 					{
 						m_indicatorWindow.HidePointer();
@@ -155,7 +155,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 				{
 					if (m_indicatorWindow != null)
 					{
-						StopCount();
+						m_indicatorWindow.StopCountAnimation();
 						m_indicatorWindow.HidePointer();
 						m_indicatorWindow.HideGazePointHistory();
 					}
@@ -201,7 +201,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 			if (ClickByMouse)
 			{
 				// スイッチでクリックするので、カーソルを視線の位置に動かすだけ
-				StopCount();
+				m_indicatorWindow.StopCountAnimation();
 				MiscHelper.SendMouseMove(point);
 				return;
 			}
@@ -215,7 +215,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 				Math.Abs(point.X - m_gazeAreaCenter.Value.X) > GazeAreaSize.Width / 2 ||
 				Math.Abs(point.Y - m_gazeAreaCenter.Value.Y) > GazeAreaSize.Height / 2)
 			{
-				StopCount();
+				m_indicatorWindow.StopCountAnimation();
 				m_gazeAreaCenter = point;
 				m_gazeAreaEnteredTime = now;
 				return;
@@ -233,16 +233,11 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 			}
 		}
 
-		private void StopCount()
-		{
-			m_indicatorWindow.StopCountAnimation();
-		}
-
 		private void IndicatorWindow_TimeElapsed(object sender, EventArgs e)
 		{
 			Point point = m_gazeAreaCenter.Value;
 			// 次のクリックには、もう一度注視が要る
-			StopCount();
+			m_indicatorWindow.StopCountAnimation();
 			m_gazeAreaCenter = null;
 
 			IEyeGazeClickable clickable = m_clickables.FirstOrDefault(c => c.CanInvokeClick(point, false));
