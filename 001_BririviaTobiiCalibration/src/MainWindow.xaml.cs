@@ -242,6 +242,7 @@ namespace Bririvia.TobiiCalibration
                             try
                             {
                                 m_calibrater.Connect();
+                                this.ResizeTrackBoxCanvas(new Size(this.RootGrid.ActualWidth, this.RootGrid.ActualHeight));
                                 this.StartCalibration();
                                 // The panels are switched only after Connect and StartCalibration
                                 // both return, so a failure leaves the error view in place.
@@ -339,6 +340,7 @@ namespace Bririvia.TobiiCalibration
                         //結果表示アニメーションの途中の場合はダイアログをとりあえず隠してアニメーションを停止する
                         this.MessageBorder.Opacity = 0;
                         this.MessageBorder2.Opacity = 0;
+                        this.ResultCanvas.Opacity = 1.0;
                         StopAnimationStoryboard();
                     }
                     else if (this.SuccessMessage.Visibility == Visibility.Visible)
@@ -716,24 +718,29 @@ namespace Bririvia.TobiiCalibration
             //結果表示のアニメーションが完了した場合
             this.MessageBorder.Opacity = 0.0;
             this.MessageBorder2.Opacity = 0.0;
+            this.ResultCanvas.Opacity = 1.0;
             StopAnimationStoryboard();
         }
 
         private void RootGrid_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             //ウィンドウのサイズが変更された場合はトラックボックスの縦横比に合わせて目線位置探知領域の枠の大きさを変更する
+            this.ResizeTrackBoxCanvas(e.NewSize);
+        }
 
-            double newXScale = e.NewSize.Width / 2.0 / (m_calibrater.TrackBox.back_upper_right_point.x - m_calibrater.TrackBox.back_upper_left_point.x);
-            double newYScale = e.NewSize.Height / 2.0 / (m_calibrater.TrackBox.back_upper_left_point.y - m_calibrater.TrackBox.back_lower_right_point.y);
+        private void ResizeTrackBoxCanvas(Size size)
+        {
+            double newXScale = size.Width / 2.0 / (m_calibrater.TrackBox.back_upper_right_point.x - m_calibrater.TrackBox.back_upper_left_point.x);
+            double newYScale = size.Height / 2.0 / (m_calibrater.TrackBox.back_upper_left_point.y - m_calibrater.TrackBox.back_lower_right_point.y);
             if (newYScale >= newXScale)
             {
-                this.TrackBoxCanvas.Width = e.NewSize.Width / 2.0;
+                this.TrackBoxCanvas.Width = size.Width / 2.0;
                 this.TrackBoxCanvas.Height = (m_calibrater.TrackBox.back_upper_left_point.y - m_calibrater.TrackBox.back_lower_right_point.y) * newXScale;
             }
             else
             {
                 this.TrackBoxCanvas.Width = (m_calibrater.TrackBox.back_upper_right_point.x - m_calibrater.TrackBox.back_upper_left_point.x) * newYScale;
-                this.TrackBoxCanvas.Height = e.NewSize.Height / 2.0;
+                this.TrackBoxCanvas.Height = size.Height / 2.0;
             }
         }
 
@@ -1202,7 +1209,7 @@ namespace Bririvia.TobiiCalibration
             var sb = new Storyboard();
             // Each keyframe drives ScaleX and ScaleY with the same Scale value, so the target
             // always scales uniformly; Angle drives the RotateTransform at child index 1.
-            sb.RepeatBehavior = animation.Repeat ? RepeatBehavior.Forever : new RepeatBehavior();
+            sb.RepeatBehavior = animation.Repeat ? RepeatBehavior.Forever : new RepeatBehavior(1.0);
             sb.AutoReverse = animation.Reverse;
             var da = new DoubleAnimationUsingKeyFrames();
             var da2 = new DoubleAnimationUsingKeyFrames();
@@ -1353,10 +1360,7 @@ namespace Bririvia.TobiiCalibration
             // then.
             animation = CalibrationSettingManager.Instance.GetAnimation(animationID);
 
-            if (animation.RotationSpeed != 0.0 )
-            {
-                this.StartReducePointRotateAnimation(animation);
-            }
+            this.StartReducePointRotateAnimation(animation);
 
             // Point calibration begins only after the reduction, so the SDK samples while the
             // target is already small.
