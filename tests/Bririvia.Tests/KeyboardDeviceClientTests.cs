@@ -34,6 +34,8 @@ namespace Bririvia.Tests
                     Assert.Equal(0.4, both.X, 10);
                     Assert.Equal(0.6, both.Y, 10);
                     Assert.Equal(new[] { 0.7, 0.1 }, new[] { right.X, right.Y });
+                    // 設定プログラムがなければ何も起動せず失敗を返す
+                    Assert.False(client.CalibrateEyeDevice().Result);
                 }
                 finally
                 {

@@ -198,15 +198,15 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 				m_indicatorWindow.HideGazePointHistory();
 			}
 
+			if (!IsEyeInputEnabled)
+			{
+				return;
+			}
 			if (ClickByMouse)
 			{
 				// スイッチでクリックするので、カーソルを視線の位置に動かすだけ
 				m_indicatorWindow.StopCountAnimation();
 				MiscHelper.SendMouseMove(point);
-				return;
-			}
-			if (!IsEyeInputEnabled)
-			{
 				return;
 			}
 

@@ -73,6 +73,10 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 
 		public override Task<bool> CalibrateEyeDevice()
 		{
+			if (!CanLaunchEyeTrackingSettings)
+			{
+				return Task.FromResult(false);
+			}
 			MiscHelper.LaunchProcess(Settings.Default.TobiiSettingAppPath, string.Empty);
 			return Task.FromResult(true);
 		}
