@@ -6,11 +6,6 @@ namespace Bririvia.Keyboard
 	{
 		static readonly TraceSource s_source = new TraceSource("bririvia.Keyboard");
 
-		public static TraceSource TraceSource
-		{
-			get { return s_source; }
-		}
-
 		public static void TraceEvent(TraceEventType type, int id, string message)
 		{
 			// Flushed after every event so traces reach the listeners even if the process ends

@@ -53,21 +53,22 @@ namespace Bririvia.Keyboard
 			foreach (string item in text.Split(';'))
 			{
 				string[] pair = item.Split(new[] { '=' }, 2);
+				string name = pair[0].Trim();
 				int level;
 				bool flag;
 				if (pair.Length != 2)
 				{
 					continue;
 				}
-				if (pair[0].Trim() == "AverageLevel" && int.TryParse(pair[1], out level))
+				if (name == "AverageLevel" && int.TryParse(pair[1], out level))
 				{
 					Settings.Default.AverageLevel = level;
 				}
-				else if (pair[0].Trim() == "GazeTimeLevel" && int.TryParse(pair[1], out level))
+				else if (name == "GazeTimeLevel" && int.TryParse(pair[1], out level))
 				{
 					Settings.Default.GazeTimeLevel = level;
 				}
-				else if (pair[0].Trim() == "ClickBySwitch" && bool.TryParse(pair[1].Trim(), out flag))
+				else if (name == "ClickBySwitch" && bool.TryParse(pair[1], out flag))
 				{
 					Settings.Default.ClickBySwitch = flag;
 				}
