@@ -155,7 +155,8 @@ namespace Bririvia.TobiiCalibration
         private void AddKeyFrameButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             var keyFrame = new CalibrationPointAnimationKeyFrame();
-            keyFrame.TimeInSecond = TimeSlider.Value;
+            // Rounded to the 0.1 grid like UpdateKeyFrame, so scale and angle edits find this frame.
+            keyFrame.TimeInSecond = Math.Round(TimeSlider.Value, 1, MidpointRounding.AwayFromZero);
             keyFrame.Scale = ScaleSlider.Value;
             keyFrame.Angle = AngleSlider.Value;
 
@@ -432,6 +433,12 @@ namespace Bririvia.TobiiCalibration
 
         private void StartAnimation()
         {
+            // With no frames there is nothing to play, so the sliders stay unlocked.
+            if (m_keyFrames.Count == 0)
+            {
+                return;
+            }
+
             // Sliders are locked during playback so user input cannot fight the storyboard driving
             // TimeSlider.
             TimeSlider.IsHitTestVisible = false;
@@ -447,7 +454,7 @@ namespace Bririvia.TobiiCalibration
             var animation = new System.Windows.Media.Animation.DoubleAnimation();
             animation.From = 0;
             // Plays from 0 to the last frame's time in real seconds; this uses m_keyFrames being
-            // sorted and not empty.
+            // sorted.
             animation.To = m_keyFrames.Last().TimeInSecond;
             animation.Duration = new Duration(TimeSpan.FromSeconds(m_keyFrames.Last().TimeInSecond));
             System.Windows.Media.Animation.Storyboard.SetTarget(animation, this.TimeSlider);

@@ -131,9 +131,10 @@ namespace Bririvia.TobiiCalibration
         private void RemoveCalibrationSettingButton_Click(object sender, RoutedEventArgs e)
         {
             var setting = CalibrationSettingListBox.SelectedItem as CalibrationSetting;
-            // A new setting starts with no points, so the Accept state is not refreshed here; the
-            // next point change or name edit reevaluates it.
             m_calibrationSettings.Remove(setting);
+            // Removing the only invalid setting can make the rest valid, so the Accept state is
+            // rechecked.
+            UpdateAcceptButtonEnabled();
             e.Handled = true;
         }
 

@@ -382,6 +382,8 @@ namespace Bririvia.TobiiCalibration
 
             //目線位置探知を停止してキャリブレーション点表示ビューに切り替える
             m_calibrater.StopEyeTracking();
+            // Gaze callbacks already queued must not start the sequence again.
+            this.ResetAutoStartTime();
             this.EyePositionViewGrid.Visibility = Visibility.Hidden;
             this.CalibrationViewCanvas.Visibility = Visibility.Visible;
 
@@ -395,6 +397,8 @@ namespace Bririvia.TobiiCalibration
         private void StartCalibration()
         {
             //キャリブレーションを開始して目線位置ビューを表示する
+            // A retry measures detection afresh, not from times left by the previous run.
+            this.ResetAutoStartTime();
             m_calibrater.StartCalibration();
             this.EyePositionViewGrid.Visibility = Visibility.Visible;
             // Hidden, not Collapsed, keeps the canvas laid out, so its ActualWidth and
@@ -525,6 +529,17 @@ namespace Bririvia.TobiiCalibration
                         //キャリブレーションを終了する
                         this.CalibrationViewCanvas.Visibility = Visibility.Hidden;
                         m_calibrater.FinishCalibration();
+                    }
+                }), System.Windows.Threading.DispatcherPriority.Normal);
+            }
+            else
+            {
+                this.Dispatcher.BeginInvoke((Action)(() =>
+                {
+                    //探知に失敗した場合、タイマーモードではタイマーで同じ点の探知をやり直す（手動モードではキー押下でやり直す）
+                    if (m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
+                    {
+                        m_pointCalibrationStartTimer.Start();
                     }
                 }), System.Windows.Threading.DispatcherPriority.Normal);
             }
@@ -1204,6 +1219,11 @@ namespace Bririvia.TobiiCalibration
 
             //キャリブレーション点表示アニメーションの設定を取得する
             var animation = CalibrationSettingManager.Instance.GetAnimation(animationID);
+            if (animation == null)
+            {
+                //アニメーションが見つからない場合はアニメーションなしで表示する
+                return;
+            }
 
             //キャリブレーション点表示アニメーションを生成する
             var sb = new Storyboard();

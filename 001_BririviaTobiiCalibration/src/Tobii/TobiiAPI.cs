@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -171,6 +172,9 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// Tobiiデバイスへ接続を行う。
         /// </summary>
         public void Connect() {
+            // A retry after a failed connect first ends the previous instance and its loop thread,
+            // which would otherwise keep the process running.
+            this.DisposeCore();
             // The capacity is passed to the SDK as the buffer size, which bounds the URL it can
             // write.
             StringBuilder url = new StringBuilder(256);
@@ -187,6 +191,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             this.m_eventLoopThread.Start(this.m_eyeXInstance);
 
             TobiiSDK.tobiigaze_connect(this.m_eyeXInstance, ref errorCode);
+            this.CheckErrorCode(errorCode);
             // Set here so DisposeCore disconnects. The Start and Stop methods throw NOT_CONNECTED
             // until it is true.
             this.m_connected = true;
@@ -205,7 +210,13 @@ namespace Bririvia.TobiiCalibration.Tobii
             IntPtr eyeXInstance = (IntPtr)param;
             TobiiGazeErrorCodes errorCode = TobiiGazeErrorCodes.SUCCESS;
             TobiiSDK.tobiigaze_run_event_loop(eyeXInstance, ref errorCode);
-            this.CheckErrorCode(errorCode);
+            // No handler sits above this thread, so an error of the loop is traced instead of
+            // ending the process.
+            try {
+                this.CheckErrorCode(errorCode);
+            } catch (TobiiException ex) {
+                ApplicationTraceSource.TraceEvent(TraceEventType.Error, 0, ex.ToString());
+            }
         }
 
         /// <summary>
@@ -268,9 +279,11 @@ namespace Bririvia.TobiiCalibration.Tobii
             try {
                 TobiiGazeErrorCodes errorCode = TobiiGazeErrorCodes.SUCCESS;
                 calibrationTempBuffer = Marshal.AllocHGlobal(4194304 + Marshal.SizeOf(typeof(UInt32)));
-                // errorCode is reused, so only the result of the next call decides whether entries
-                // are read.
                 TobiiSDK.tobiigaze_get_calibration(this.m_eyeXInstance, calibrationTempBuffer, ref errorCode);
+                // Without a calibration the buffer holds nothing to read, so no entries are returned.
+                if (errorCode != TobiiGazeErrorCodes.SUCCESS) {
+                    return points.ToArray();
+                }
                 pointCalibrationBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TobiiGazeCalibrationPointData)) * pointCount * 4);
                 UInt32 pointDataItemsSize = 0;
                 TobiiSDK.tobiigaze_get_calibration_point_data_items(calibrationTempBuffer, pointCalibrationBuffer, (UInt32)(pointCount * 4), ref pointDataItemsSize, ref errorCode);
