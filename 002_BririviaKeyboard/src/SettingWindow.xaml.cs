@@ -382,7 +382,7 @@ namespace Bririvia.Keyboard
 			{
 				calibrationProcess.StartInfo.FileName = bririviaCalibrationPath;
 				calibrationProcess.StartInfo.Arguments = "/AutoClose /Trial";
-				calibrationProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(entryAssemblyPath);
+				calibrationProcess.StartInfo.WorkingDirectory = entryAssemblyPath;
 				calibrationProcess.Start();
 			}
 		}

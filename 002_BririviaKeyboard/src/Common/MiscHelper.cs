@@ -389,7 +389,8 @@ namespace Bririvia.Keyboard.Common
 		/// <summary>
 		/// プロセスを起動
 		/// </summary>
-		public static void LaunchProcess(string path, string args)
+		/// <returns>起動できなかった場合、false。</returns>
+		public static bool LaunchProcess(string path, string args)
 		{
 			try
 			{
@@ -408,7 +409,9 @@ namespace Bririvia.Keyboard.Common
 			}
 			catch (System.Exception)
 			{
+				return false;
 			}
+			return true;
 		}
 
 		/// <summary>
@@ -704,21 +707,29 @@ namespace Bririvia.Keyboard.Common
 				throw new Exception("OpenProcessToken");
 			}
 
-			long luid = 0;
-			if (!Win32Imports.LookupPrivilegeValue(null, "SeShutdownPrivilege", ref luid))
+			try
 			{
-				throw new Exception("LookupPrivilegeValue");
+				long luid = 0;
+				if (!Win32Imports.LookupPrivilegeValue(null, "SeShutdownPrivilege", ref luid))
+				{
+					throw new Exception("LookupPrivilegeValue");
+				}
+
+				var priv = new Win32Imports.TOKEN_PRIVILEGES();
+				priv.PrivilegeCount = 1;
+				priv.Privileges = new Win32Imports.LUID_AND_ATTRIBUTES();
+				priv.Privileges.Luid = luid;
+				priv.Privileges.Attributes = (int)Win32Imports.PrivilegeFlags.SE_PRIVILEGE_ENABLED;
+
+				if (!Win32Imports.AdjustTokenPrivileges(hToken, false, ref priv, 0, IntPtr.Zero, IntPtr.Zero))
+				{
+					throw new Exception("AdjustTokenPrivileges");
+				}
 			}
-
-			var priv = new Win32Imports.TOKEN_PRIVILEGES();
-			priv.PrivilegeCount = 1;
-			priv.Privileges = new Win32Imports.LUID_AND_ATTRIBUTES();
-			priv.Privileges.Luid = luid;
-			priv.Privileges.Attributes = (int)Win32Imports.PrivilegeFlags.SE_PRIVILEGE_ENABLED;
-
-			if (!Win32Imports.AdjustTokenPrivileges(hToken, false, ref priv, 0, IntPtr.Zero, IntPtr.Zero))
+			finally
 			{
-				throw new Exception("AdjustTokenPrivileges");
+				// トークンのハンドルを閉じる
+				Win32Imports.CloseHandle(hToken);
 			}
 		}
 
@@ -733,9 +744,7 @@ namespace Bririvia.Keyboard.Common
 			{
 				proc.StartInfo.FileName = calibrationPath;
 				proc.StartInfo.Arguments = "/AutoClose";
-				// The working directory is the parent of the assembly folder, not the folder
-				// itself.
-				proc.StartInfo.WorkingDirectory = Path.GetDirectoryName(assemblyDir);
+				proc.StartInfo.WorkingDirectory = assemblyDir;
 				proc.Start();
 			}
 

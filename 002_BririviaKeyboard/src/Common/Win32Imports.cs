@@ -257,6 +257,10 @@ namespace Bririvia.Keyboard.Common
 		[return: MarshalAs(UnmanagedType.Bool)]
 		public static extern bool OpenProcessToken(IntPtr ProcessHandle, int DesiredAccess, ref IntPtr TokenHandle);
 
+		[DllImport("kernel32.dll", SetLastError = true)]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		public static extern bool CloseHandle(IntPtr hObject);
+
 		[DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		[return: MarshalAs(UnmanagedType.Bool)]
 		public static extern bool LookupPrivilegeValue(string lpSystemName, string lpName, ref long lpLuid);

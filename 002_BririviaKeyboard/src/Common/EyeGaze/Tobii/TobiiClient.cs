@@ -77,8 +77,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 			{
 				return Task.FromResult(false);
 			}
-			MiscHelper.LaunchProcess(Settings.Default.TobiiSettingAppPath, string.Empty);
-			return Task.FromResult(true);
+			return Task.FromResult(MiscHelper.LaunchProcess(Settings.Default.TobiiSettingAppPath, string.Empty));
 		}
 
 		/// <summary>
