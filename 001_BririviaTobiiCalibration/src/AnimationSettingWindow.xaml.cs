@@ -15,7 +15,7 @@ namespace Bririvia.TobiiCalibration
         private ObservableCollection<CalibrationPointAnimationSetting> m_animations;
         private ObservableCollection<CalibrationPointAnimationSetting> m_editingAnimations;
         private ObservableCollection<CalibrationPointAnimationKeyFrame> m_keyFrames;
-        private bool m_updateingScaleAngleSlider;
+        private bool m_updatingScaleAngleSlider;
         private System.Windows.Media.Animation.Storyboard m_playStoryboard;
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Bririvia.TobiiCalibration
             {
                 // Stops the slider change handlers from writing the interpolated values back as
                 // keyframe edits.
-                m_updateingScaleAngleSlider = true;
+                m_updatingScaleAngleSlider = true;
                 double time = this.TimeSlider.Value;
 
                 CalibrationPointAnimationKeyFrame preFrame = null;
@@ -346,7 +346,7 @@ namespace Bririvia.TobiiCalibration
             }
             finally
             {
-                m_updateingScaleAngleSlider = false;
+                m_updatingScaleAngleSlider = false;
             }
         }
 
@@ -366,7 +366,7 @@ namespace Bririvia.TobiiCalibration
         /// </summary>
         private void UpdateKeyFrame()
         {
-            if ((m_updateingScaleAngleSlider) ||
+            if ((m_updatingScaleAngleSlider) ||
                 (this.m_playStoryboard != null))
             {
                 return;

@@ -144,15 +144,15 @@ namespace Bririvia.TobiiCalibration
                 throw new ArgumentNullException("source");
             }
             var scaleHeight = height;
-            var scalewidth = width;
-            if(scaleHeight != 0 && scalewidth != 0)
+            var scaleWidth = width;
+            if(scaleHeight != 0 && scaleWidth != 0)
             {
                 if(keepAspectRatio)
                 {
                     // Keeps the aspect ratio by fitting inside the box. For example, 800x600 into
                     // 400x400 gives scales 0.5 and 0.667, so the height becomes 300 and the result
                     // is 400x300.
-                    var widthScale = (double)scalewidth / (double)source.PixelWidth;
+                    var widthScale = (double)scaleWidth / (double)source.PixelWidth;
                     var heightScale = (double)scaleHeight / (double)source.PixelHeight;
                     if(widthScale < heightScale)
                     {
@@ -160,20 +160,20 @@ namespace Bririvia.TobiiCalibration
                     }
                     else
                     {
-                        scalewidth = (int)((double)source.PixelWidth * heightScale);
+                        scaleWidth = (int)((double)source.PixelWidth * heightScale);
                     }
                 }
             }
             // A zero width follows the height's scale. If both are zero, the original size is
             // kept.
-            if(scalewidth == 0)
+            if(scaleWidth == 0)
             {
                 var factor = 1.0;
                 if(height != 0)
                 {
                     factor = (double)height / (double)source.PixelHeight;
                 }
-                scalewidth = (int)((double)source.PixelWidth * factor);
+                scaleWidth = (int)((double)source.PixelWidth * factor);
             }
             if(scaleHeight ==0)
             {
@@ -185,7 +185,7 @@ namespace Bririvia.TobiiCalibration
                 scaleHeight = (int)((double)source.PixelHeight * factor);
             }
 
-            var scaleX = (double)scalewidth / (double)source.PixelWidth;
+            var scaleX = (double)scaleWidth / (double)source.PixelWidth;
             var scaleY = (double)scaleHeight / (double)source.PixelHeight;
             var trans = source;
             // The transform is skipped when the size is unchanged.

@@ -126,10 +126,10 @@ namespace Bririvia.TobiiCalibration
         private Storyboard m_calibrationPointMoveAnimation;
         private Storyboard m_calibrationPointReduceAnimation;
         private Storyboard m_calibrationPointReduceRotationAnimation;
-        private Storyboard m_calibratioResultDisplayAnimation;
+        private Storyboard m_calibrationResultDisplayAnimation;
         private TobiiCalibrater m_calibrater;
         private bool m_closeOnCalibrationStopped;
-        private CalibrationSetting m_caribrationSetting;
+        private CalibrationSetting m_calibrationSetting;
         private int m_calibrationPointIndex;
         private TobiiGazeErrorCodes? m_calibrationResult;
         private MediaPlayer m_soundPlayer;
@@ -168,11 +168,11 @@ namespace Bririvia.TobiiCalibration
             try
             {
                 m_calibrater = calibrator;
-                m_calibrater.GezeDataReceived += this.TobiiCalibrater_GezeDataReceived;
+                m_calibrater.GazeDataReceived += this.TobiiCalibrater_GazeDataReceived;
                 m_calibrater.CalibrationStarted += this.TobiiCalibrater_CalibrationStarted;
                 m_calibrater.CalibrationStopped += this.TobiiCalibrater_CalibrationStopped;
-                m_calibrater.PointCaribrationCompleted += this.TobiiCalibrater_PointCaribrationCompleted;
-                m_calibrater.CaribrationCompleted += this.TobiiCalibrater_CaribrationCompleted;
+                m_calibrater.PointCalibrationCompleted += this.TobiiCalibrater_PointCalibrationCompleted;
+                m_calibrater.CalibrationCompleted += this.TobiiCalibrater_CalibrationCompleted;
                 m_calibrater.Connect();
                 this.StartCalibration();
             }
@@ -199,7 +199,7 @@ namespace Bririvia.TobiiCalibration
             {
                 s = CalibrationSettingManager.Instance.Settings[0];
             }
-            m_caribrationSetting = s;
+            m_calibrationSetting = s;
 
             // Auto start is enabled last, after a setting has been chosen. Gaze callbacks are
             // dispatched to this thread and so cannot run before the constructor ends.
@@ -303,7 +303,7 @@ namespace Bririvia.TobiiCalibration
                         {
                             s = CalibrationSettingManager.Instance.Settings[0];
                         }
-                        m_caribrationSetting = s;
+                        m_calibrationSetting = s;
 
                         this.CalibrationStartLabel.Visibility = CalibrationSettingManager.Instance.Settings.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -315,7 +315,7 @@ namespace Bririvia.TobiiCalibration
                 else if (this.EyePositionViewGrid.Visibility == Visibility.Visible)
                 {
                     //目線位置ビュー表示中に任意のキーが押された場合
-                    if (m_caribrationSetting != null)
+                    if (m_calibrationSetting != null)
                     {
                         //キャリブレーション設定が存在している場合はキャリブレーション点表示ビューに切り替えてキャリブレーション点探知を開始する
                         this.ChangeCalibrationView();
@@ -325,7 +325,7 @@ namespace Bririvia.TobiiCalibration
                 else if (this.CalibrationViewCanvas.Visibility == Visibility.Visible)
                 {
                     //キャリブレーション点表示ビュー表示中に任意のキーが押された場合
-                    if (m_calibrationPointMoveAnimation == null && m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.KeyPress)
+                    if (m_calibrationPointMoveAnimation == null && m_calibrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.KeyPress)
                     {
                         //キャリブレーション点の移動アニメーション中でなく、キャリブレーション点の探知開始が手動設定の場合はキャリブレーション点探知を開始する
                         this.StartPointCalibration();
@@ -335,7 +335,7 @@ namespace Bririvia.TobiiCalibration
                 {
                     //自動で結果ダイアログを閉じない場合
 
-                    if (m_calibratioResultDisplayAnimation != null)
+                    if (m_calibrationResultDisplayAnimation != null)
                     {
                         //結果表示アニメーションの途中の場合はダイアログをとりあえず隠してアニメーションを停止する
                         this.MessageBorder.Opacity = 0;
@@ -390,7 +390,7 @@ namespace Bririvia.TobiiCalibration
             m_calibrationPointIndex = 0;
             // The auto-start delay is read from the setting in seconds each time a calibration
             // view begins.
-            m_pointCalibrationStartTimer.Interval = TimeSpan.FromSeconds(m_caribrationSetting.PointCalibrationAutoStartTime);
+            m_pointCalibrationStartTimer.Interval = TimeSpan.FromSeconds(m_calibrationSetting.PointCalibrationAutoStartTime);
             this.ShowCalibrationPoint();
         }
 
@@ -418,10 +418,10 @@ namespace Bririvia.TobiiCalibration
         private void StartPointCalibration()
         {
             //現在のキャリブレーション点の探知を開始する
-            if (m_calibrationPointIndex < m_caribrationSetting.CalibrationPoints.Count)
+            if (m_calibrationPointIndex < m_calibrationSetting.CalibrationPoints.Count)
             {
                 CalibrationPointAnimationSetting animation = null;
-                var animationID = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex].AnimationID;
+                var animationID = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex].AnimationID;
                 if (!string.IsNullOrEmpty(animationID))
                 {
                     animation = CalibrationSettingManager.Instance.GetAnimation(animationID);
@@ -448,13 +448,13 @@ namespace Bririvia.TobiiCalibration
         {
             //キャリブレーション点探知を開始する
 
-            if (m_calibrationPointIndex < m_caribrationSetting.CalibrationPoints.Count)
+            if (m_calibrationPointIndex < m_calibrationSetting.CalibrationPoints.Count)
             {
                 var point = new TobiiGazePoint2D();
                 // Setting coordinates are percentages (0 to 100). The SDK point is 0 to 1: X 25
                 // becomes 0.25.
-                point.x = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex].X / 100.0;
-                point.y = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex].Y / 100.0;
+                point.x = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex].X / 100.0;
+                point.y = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex].Y / 100.0;
                 m_calibrater.StartPointCalibration(point);
             }
         }
@@ -465,7 +465,7 @@ namespace Bririvia.TobiiCalibration
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
                 //キャリブレーションを開始した場合
-                if (e.Reslt == TobiiGazeErrorCodes.SUCCESS)
+                if (e.Result == TobiiGazeErrorCodes.SUCCESS)
                 {
                     //キャリブレーションが正常に開始した場合は目線位置探知を開始する
                     m_calibrater.StartEyeTracking();
@@ -473,7 +473,7 @@ namespace Bririvia.TobiiCalibration
                 else
                 {
                     //キャリブレーションが正常に開始しなかった場合は失敗結果を覚えておく
-                    m_calibrationResult = e.Reslt;
+                    m_calibrationResult = e.Result;
                 }
             }), System.Windows.Threading.DispatcherPriority.Normal);
         }
@@ -502,10 +502,10 @@ namespace Bririvia.TobiiCalibration
             }), System.Windows.Threading.DispatcherPriority.Normal);
         }
 
-        private void TobiiCalibrater_PointCaribrationCompleted(object sender, TobiiAsyncResultEventArgs e)
+        private void TobiiCalibrater_PointCalibrationCompleted(object sender, TobiiAsyncResultEventArgs e)
         {
             //キャリブレーション点の探知が終了した場合
-            if (e.Reslt == TobiiGazeErrorCodes.SUCCESS)
+            if (e.Result == TobiiGazeErrorCodes.SUCCESS)
             {
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
@@ -514,7 +514,7 @@ namespace Bririvia.TobiiCalibration
 
                     //次に探知するキャリブレーション点のインデックスに更新して、まだ残っていたら次のキャリブレーション点の表示準備処理を呼び出す
                     m_calibrationPointIndex++;
-                    if (m_calibrationPointIndex < m_caribrationSetting.CalibrationPoints.Count)
+                    if (m_calibrationPointIndex < m_calibrationSetting.CalibrationPoints.Count)
                     {
                         this.ShowCalibrationPoint();
                     }
@@ -537,7 +537,7 @@ namespace Bririvia.TobiiCalibration
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
                     //探知に失敗した場合、タイマーモードではタイマーで同じ点の探知をやり直す（手動モードではキー押下でやり直す）
-                    if (m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
+                    if (m_calibrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
                     {
                         m_pointCalibrationStartTimer.Start();
                     }
@@ -545,14 +545,14 @@ namespace Bririvia.TobiiCalibration
             }
         }
 
-        private void TobiiCalibrater_CaribrationCompleted(object sender, TobiiAsyncResultEventArgs e)
+        private void TobiiCalibrater_CalibrationCompleted(object sender, TobiiAsyncResultEventArgs e)
         {
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
                 //キャリブレーションを完了した場合
 
                 //キャリブレーションを終了する
-                m_calibrationResult = e.Reslt;
+                m_calibrationResult = e.Result;
                 m_calibrater.StopCalibration();
             }), System.Windows.Threading.DispatcherPriority.Normal);
         }
@@ -626,8 +626,8 @@ namespace Bririvia.TobiiCalibration
             //キャリブレーション結果の詳細を表示する
 
             //各キャリブレーション点の結果を描画する
-            var results = m_calibrater.GetCalibrationPointResults(m_caribrationSetting.CalibrationPoints.Count);
-            foreach (var point in m_caribrationSetting.CalibrationPoints)
+            var results = m_calibrater.GetCalibrationPointResults(m_calibrationSetting.CalibrationPoints.Count);
+            foreach (var point in m_calibrationSetting.CalibrationPoints)
             {
                 //キャリブレーション点の表示
                 var ellipse = new Ellipse();
@@ -721,14 +721,14 @@ namespace Bririvia.TobiiCalibration
             Storyboard.SetTargetProperty(da3, new PropertyPath("Opacity"));
             sb.Children.Add(da3);
 
-            m_calibratioResultDisplayAnimation = sb;
-            m_calibratioResultDisplayAnimation.Completed += this.CalibratioResultDisplayAnimation_Completed;
+            m_calibrationResultDisplayAnimation = sb;
+            m_calibrationResultDisplayAnimation.Completed += this.CalibrationResultDisplayAnimation_Completed;
 
             //キャリブレーション結果表示画面開始アニメーション
-            m_calibratioResultDisplayAnimation.Begin(this, true);
+            m_calibrationResultDisplayAnimation.Begin(this, true);
         }
 
-        void CalibratioResultDisplayAnimation_Completed(object sender, EventArgs e)
+        void CalibrationResultDisplayAnimation_Completed(object sender, EventArgs e)
         {
             //結果表示のアニメーションが完了した場合
             this.MessageBorder.Opacity = 0.0;
@@ -759,7 +759,7 @@ namespace Bririvia.TobiiCalibration
             }
         }
 
-        private void TobiiCalibrater_GezeDataReceived(object sender, GezeDataReceivedEventArgs e)
+        private void TobiiCalibrater_GazeDataReceived(object sender, GazeDataReceivedEventArgs e)
         {
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
@@ -852,7 +852,7 @@ namespace Bririvia.TobiiCalibration
                 }
 
                 //自動キャリブレーション機能
-                if (m_canAutoStartCalibration && m_caribrationSetting != null && m_caribrationSetting.AutoStartEnabled)
+                if (m_canAutoStartCalibration && m_calibrationSetting != null && m_calibrationSetting.AutoStartEnabled)
                 {
                     //自動キャリブレーション機能が有効な場合
 
@@ -968,7 +968,7 @@ namespace Bririvia.TobiiCalibration
             this.VideoPlayer.Stop();
 
             //キャリブレーション点設定を取得する
-            var settings = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex];
+            var settings = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex];
 
             //画像ファイルの設定がある場合はそれを表示し、画像として読み込めない場合は動画ファイルとして表示する
             bool waiting = false;
@@ -1015,7 +1015,7 @@ namespace Bririvia.TobiiCalibration
         private void ShowCalibrationPointCore(BitmapSource image, bool videoLoaded)
         {
             //指定した画像が有効な場合は画像を表示し、指定した画像が無効で動画が有効な場合は動画を表示する
-            var settings = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex];
+            var settings = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex];
             this.CalibrationPointImage.Source = image;
             if (image != null)
             {
@@ -1059,7 +1059,7 @@ namespace Bririvia.TobiiCalibration
 
             // When moving, the timer and the display animation start only after the move ends, in
             // CalibrationPointMoveAnimation_Completed.
-            if (m_caribrationSetting.MooveToNexPoint)
+            if (m_calibrationSetting.MooveToNexPoint)
             {
                 //キャリブレーション点間で移動する場合はキャリブレーション点移動アニメーションを開始する
                 this.MoveCalibrationPoint();
@@ -1068,7 +1068,7 @@ namespace Bririvia.TobiiCalibration
             {
                 //キャリブレーション点間で移動しない場合
 
-                if (m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
+                if (m_calibrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
                 {
                     //キャリブレーション点探知開始モードがタイマーの場合はタイマーを開始する
                     m_pointCalibrationStartTimer.Start();
@@ -1103,7 +1103,7 @@ namespace Bririvia.TobiiCalibration
             this.VideoPlayer.Stop();
             // Playback restarts only while the index points at a valid setting; after the last
             // point the video stays stopped.
-            if (0 <= m_calibrationPointIndex && m_calibrationPointIndex < m_caribrationSetting.CalibrationPoints.Count)
+            if (0 <= m_calibrationPointIndex && m_calibrationPointIndex < m_calibrationSetting.CalibrationPoints.Count)
             {
                 this.VideoPlayer.Play();
             }
@@ -1115,8 +1115,8 @@ namespace Bririvia.TobiiCalibration
             m_soundPlayer.Stop();
             // The sound loops only when the current point asks for it. The index check keeps this
             // from reading past the last point.
-            if (0 <= m_calibrationPointIndex && m_calibrationPointIndex < m_caribrationSetting.CalibrationPoints.Count &&
-                m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex].RepeatSound)
+            if (0 <= m_calibrationPointIndex && m_calibrationPointIndex < m_calibrationSetting.CalibrationPoints.Count &&
+                m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex].RepeatSound)
             {
                 //音声ファイルをループ再生する
                 m_soundPlayer.Play();
@@ -1131,13 +1131,13 @@ namespace Bririvia.TobiiCalibration
             Point src = new Point(this.CalibrationViewCanvas.ActualWidth * 0.5, this.CalibrationViewCanvas.ActualHeight * 0.5);
             if (m_calibrationPointIndex > 0)
             {
-                var settings = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex - 1];
+                var settings = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex - 1];
                 src = new Point(settings.X / 100.0 * this.CalibrationViewCanvas.ActualWidth,
                                         settings.Y / 100.0 * this.CalibrationViewCanvas.ActualHeight);
             }
 
             //キャリブレーション点移動の終点を取得する
-            var dsetting = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex];
+            var dsetting = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex];
             Point dest = new Point(dsetting.X / 100.0 * this.CalibrationViewCanvas.ActualWidth,
                                     dsetting.Y / 100.0 * this.CalibrationViewCanvas.ActualHeight);
 
@@ -1200,13 +1200,13 @@ namespace Bririvia.TobiiCalibration
             this.StopAnimationStoryboard();
 
             //キャリブレーション点表示のシーケンスを開始する
-            if (m_caribrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
+            if (m_calibrationSetting.PointCalibrationStartMode == PointCalibrationStartModes.TimeElapsed)
             {
                 //キャリブレーション点探知開始モードがタイマーの場合はタイマーを開始する
                 m_pointCalibrationStartTimer.Start();
             }
 
-            var setting = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex];
+            var setting = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex];
             if (string.IsNullOrEmpty(setting.AnimationID) == false)
             {
                 this.BeginAnimationStoryboard(setting.AnimationID);
@@ -1300,11 +1300,11 @@ namespace Bririvia.TobiiCalibration
                 m_calibrationPointReduceRotationAnimation = null;
             }
 
-            if (m_calibratioResultDisplayAnimation != null)
+            if (m_calibrationResultDisplayAnimation != null)
             {
-                m_calibratioResultDisplayAnimation.Completed -= this.CalibratioResultDisplayAnimation_Completed;
-                m_calibratioResultDisplayAnimation.Remove(this);
-                m_calibratioResultDisplayAnimation = null;
+                m_calibrationResultDisplayAnimation.Completed -= this.CalibrationResultDisplayAnimation_Completed;
+                m_calibrationResultDisplayAnimation.Remove(this);
+                m_calibrationResultDisplayAnimation = null;
             }
         }
 
@@ -1374,7 +1374,7 @@ namespace Bririvia.TobiiCalibration
 
 
             CalibrationPointAnimationSetting animation = null;
-            var animationID = m_caribrationSetting.CalibrationPoints[m_calibrationPointIndex].AnimationID;
+            var animationID = m_calibrationSetting.CalibrationPoints[m_calibrationPointIndex].AnimationID;
             // This handler only runs from a reduce animation, which StartPointCalibration begins
             // only when the point's animation was found. The point index has not advanced since
             // then.

@@ -17,13 +17,13 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// </summary>
         /// <param name="result">Tobii APIから返される結果</param>
         public TobiiAsyncResultEventArgs(TobiiGazeErrorCodes result) {
-            this.Reslt = result;
+            this.Result = result;
         }
 
         /// <summary>
         /// 発生元のTobii APIから返された結果。
         /// </summary>
-        public TobiiGazeErrorCodes Reslt {
+        public TobiiGazeErrorCodes Result {
             get;
             private set;
         }
@@ -32,13 +32,13 @@ namespace Bririvia.TobiiCalibration.Tobii
     /// <summary>
     /// 視線データ取得時の引数。
     /// </summary>
-    internal class GezeDataReceivedEventArgs : EventArgs {
+    internal class GazeDataReceivedEventArgs : EventArgs {
 
         /// <summary>
         /// インスタンスを初期化する。
         /// </summary>
         /// <param name="gazeData">視線データ</param>
-        public GezeDataReceivedEventArgs(TobiiGazeData gazeData) {
+        public GazeDataReceivedEventArgs(TobiiGazeData gazeData) {
             this.GazeData = gazeData;
         }
 
@@ -68,10 +68,10 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// collect them while native code still holds function pointers made from them.
         /// </summary>
         private TrackingGazeDataCallback m_gazeDataCallback;
-        private TobiiAsyncCallbackWithErrorCode m_caribrationStartedCallback;
-        private TobiiAsyncCallbackWithErrorCode m_caribrationStoppedCallback;
-        private TobiiAsyncCallbackWithErrorCode m_pointCaribrationResultCallback;
-        private TobiiAsyncCallbackWithErrorCode m_caribrationResultCallback;
+        private TobiiAsyncCallbackWithErrorCode m_calibrationStartedCallback;
+        private TobiiAsyncCallbackWithErrorCode m_calibrationStoppedCallback;
+        private TobiiAsyncCallbackWithErrorCode m_pointCalibrationResultCallback;
+        private TobiiAsyncCallbackWithErrorCode m_calibrationResultCallback;
 
         /// <summary>
         /// Handle from tobiigaze_create. IntPtr.Zero means there is no native instance, and
@@ -90,10 +90,10 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// </summary>
         public TobiiCalibrater() {
             this.m_gazeDataCallback = new TrackingGazeDataCallback(this.ProcessTrackingGazeData);
-            this.m_caribrationStartedCallback = new TobiiAsyncCallbackWithErrorCode(this.CalibrationStartedCallback);
-            this.m_caribrationStoppedCallback = new TobiiAsyncCallbackWithErrorCode(this.CalibrationStoppedCallback);
-            this.m_pointCaribrationResultCallback = new TobiiAsyncCallbackWithErrorCode(this.PointCaribrationResultCallback);
-            this.m_caribrationResultCallback = new TobiiAsyncCallbackWithErrorCode(this.CaribrationResultCallback);
+            this.m_calibrationStartedCallback = new TobiiAsyncCallbackWithErrorCode(this.CalibrationStartedCallback);
+            this.m_calibrationStoppedCallback = new TobiiAsyncCallbackWithErrorCode(this.CalibrationStoppedCallback);
+            this.m_pointCalibrationResultCallback = new TobiiAsyncCallbackWithErrorCode(this.PointCalibrationResultCallback);
+            this.m_calibrationResultCallback = new TobiiAsyncCallbackWithErrorCode(this.CalibrationResultCallback);
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             // the loop is no longer using the handle when it is freed.
             if (this.m_eyeXInstance != IntPtr.Zero) {
                 if (this.Calibrating) {
-                    TobiiSDK.tobiigaze_calibration_stop_async(this.m_eyeXInstance, m_caribrationStoppedCallback, IntPtr.Zero);
+                    TobiiSDK.tobiigaze_calibration_stop_async(this.m_eyeXInstance, m_calibrationStoppedCallback, IntPtr.Zero);
                 }
                 if (this.m_trackingEye) {
                     TobiiGazeErrorCodes errorCode = TobiiGazeErrorCodes.SUCCESS;
@@ -262,7 +262,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             // memory. The extensions pointer is not read. Handlers run on the SDK callback thread,
             // not necessarily the UI thread.
             TobiiGazeData gazeData = (TobiiGazeData)Marshal.PtrToStructure(gazeDataPtr, typeof(TobiiGazeData));
-            this.OnGezeDataReceived(new GezeDataReceivedEventArgs(gazeData));
+            this.OnGazeDataReceived(new GazeDataReceivedEventArgs(gazeData));
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             if (!this.m_connected) {
                 throw new TobiiException(TobiiGazeErrorCodes.NOT_CONNECTED);
             }
-            TobiiSDK.tobiigaze_calibration_start_async(this.m_eyeXInstance, this.m_caribrationStartedCallback, IntPtr.Zero);
+            TobiiSDK.tobiigaze_calibration_start_async(this.m_eyeXInstance, this.m_calibrationStartedCallback, IntPtr.Zero);
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             // Until the start callback reports success, Calibrating is false, so a stop requested
             // in that window is not sent.
             if (this.Calibrating) {
-                TobiiSDK.tobiigaze_calibration_stop_async(this.m_eyeXInstance, this.m_caribrationStoppedCallback, IntPtr.Zero);
+                TobiiSDK.tobiigaze_calibration_stop_async(this.m_eyeXInstance, this.m_calibrationStoppedCallback, IntPtr.Zero);
             }
         }
 
@@ -355,7 +355,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             // This is ignored unless calibration has started, and no event is raised in that case.
             // FinishCalibration follows the same rule.
             if (this.Calibrating) {
-                TobiiSDK.tobiigaze_calibration_add_point_async(this.m_eyeXInstance, ref point, this.m_pointCaribrationResultCallback, IntPtr.Zero);
+                TobiiSDK.tobiigaze_calibration_add_point_async(this.m_eyeXInstance, ref point, this.m_pointCalibrationResultCallback, IntPtr.Zero);
             }
         }
 
@@ -364,7 +364,7 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// </summary>
         public void FinishCalibration() {
             if (this.Calibrating) {
-                TobiiSDK.tobiigaze_calibration_compute_and_set_async(this.m_eyeXInstance, this.m_caribrationResultCallback, IntPtr.Zero);
+                TobiiSDK.tobiigaze_calibration_compute_and_set_async(this.m_eyeXInstance, this.m_calibrationResultCallback, IntPtr.Zero);
             }
         }
 
@@ -380,7 +380,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             if (errorCode == TobiiGazeErrorCodes.SUCCESS) {
                 Thread.VolatileWrite(ref this.m_calibrating, BOOL_TRUE);
             } else {
-                TobiiSDK.tobiigaze_calibration_stop_async(this.m_eyeXInstance, this.m_caribrationStoppedCallback, IntPtr.Zero);
+                TobiiSDK.tobiigaze_calibration_stop_async(this.m_eyeXInstance, this.m_calibrationStoppedCallback, IntPtr.Zero);
             }
             this.OnCalibrationStarted(new TobiiAsyncResultEventArgs(errorCode));
         }
@@ -402,8 +402,8 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// </summary>
         /// <param name="errorCode">エラーコード</param>
         /// <param name="userData">ユーザ定義のデータ。StartPointCalibration()に指定したもの</param>
-        private void PointCaribrationResultCallback(TobiiGazeErrorCodes errorCode, IntPtr userData) {
-            this.OnPointCaribrationCompleted(new TobiiAsyncResultEventArgs(errorCode));
+        private void PointCalibrationResultCallback(TobiiGazeErrorCodes errorCode, IntPtr userData) {
+            this.OnPointCalibrationCompleted(new TobiiAsyncResultEventArgs(errorCode));
         }
 
         /// <summary>
@@ -411,8 +411,8 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// </summary>
         /// <param name="errorCode">エラーコード</param>
         /// <param name="userData">ユーザ定義のデータ。FinishCalibration()に指定したもの</param>
-        private void CaribrationResultCallback(TobiiGazeErrorCodes errorCode, IntPtr userData) {
-            this.OnCaribrationCompleted(new TobiiAsyncResultEventArgs(errorCode));
+        private void CalibrationResultCallback(TobiiGazeErrorCodes errorCode, IntPtr userData) {
+            this.OnCalibrationCompleted(new TobiiAsyncResultEventArgs(errorCode));
         }
 
         /// <summary>
@@ -431,17 +431,17 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// <summary>
         /// 視線データ取得時に発生するイベント。
         /// </summary>
-        public event EventHandler<GezeDataReceivedEventArgs> GezeDataReceived;
+        public event EventHandler<GazeDataReceivedEventArgs> GazeDataReceived;
 
         /// <summary>
         /// 視線データ取得時に発生するイベントを発生させる。
         /// </summary>
         /// <param name="arg">視線データに関する引数</param>
-        private void OnGezeDataReceived(GezeDataReceivedEventArgs arg) {
+        private void OnGazeDataReceived(GazeDataReceivedEventArgs arg) {
             // Copied to a local so a handler removed on another thread between the null check and
             // the call cannot cause a NullReferenceException. The other On methods use the same
             // pattern.
-            EventHandler<GezeDataReceivedEventArgs> d = this.GezeDataReceived;
+            EventHandler<GazeDataReceivedEventArgs> d = this.GazeDataReceived;
             if (d != null)
                 d(this, arg);
         }
@@ -464,14 +464,14 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// <summary>
         /// ポイントキャリブレーション完了時に発生するイベント。
         /// </summary>
-        public event EventHandler<TobiiAsyncResultEventArgs> PointCaribrationCompleted;
+        public event EventHandler<TobiiAsyncResultEventArgs> PointCalibrationCompleted;
 
         /// <summary>
         /// ポイントキャリブレーション完了時に発生するイベントを発生させる。
         /// </summary>
         /// <param name="arg">ポイントキャリブレーション完了に関する引数</param>
-        private void OnPointCaribrationCompleted(TobiiAsyncResultEventArgs arg) {
-            EventHandler<TobiiAsyncResultEventArgs> h = this.PointCaribrationCompleted;
+        private void OnPointCalibrationCompleted(TobiiAsyncResultEventArgs arg) {
+            EventHandler<TobiiAsyncResultEventArgs> h = this.PointCalibrationCompleted;
             if (h != null)
                 h(this, arg);
         }
@@ -479,14 +479,14 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// <summary>
         /// キャリブレーション完了時に発生するイベント。
         /// </summary>
-        public event EventHandler<TobiiAsyncResultEventArgs> CaribrationCompleted;
+        public event EventHandler<TobiiAsyncResultEventArgs> CalibrationCompleted;
 
         /// <summary>
         /// キャリブレーション完了時に発生するイベントを発生させる。
         /// </summary>
         /// <param name="arg">キャリブレーション完了に関する引数</param>
-        private void OnCaribrationCompleted(TobiiAsyncResultEventArgs arg) {
-            EventHandler<TobiiAsyncResultEventArgs> h = this.CaribrationCompleted;
+        private void OnCalibrationCompleted(TobiiAsyncResultEventArgs arg) {
+            EventHandler<TobiiAsyncResultEventArgs> h = this.CalibrationCompleted;
             if (h != null)
                 h(this, arg);
         }

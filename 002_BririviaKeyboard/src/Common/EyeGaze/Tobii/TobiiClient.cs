@@ -18,7 +18,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 		public override void Connect()
 		{
 			m_calibrater = new TobiiCalibrater();
-			m_calibrater.GezeDataReceived += Calibrater_GezeDataReceived;
+			m_calibrater.GazeDataReceived += Calibrater_GazeDataReceived;
 			try
 			{
 				m_calibrater.Connect();
@@ -83,7 +83,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze.Tobii
 		/// <summary>
 		/// 追跡できている目の視線を、両目なら平均を知らせる。追跡の判定はキャリブレーションの画面と同じ。
 		/// </summary>
-		private void Calibrater_GezeDataReceived(object sender, GezeDataReceivedEventArgs e)
+		private void Calibrater_GazeDataReceived(object sender, GazeDataReceivedEventArgs e)
 		{
 			TobiiGazeData data = e.GazeData;
 			bool left = data.tracking_status == TrackingStatus.BOTH_EYES_TRACKED || data.tracking_status == TrackingStatus.ONE_EYE_TRACKED_PROBABLY_LEFT ||
