@@ -75,8 +75,8 @@ namespace Bririvia.TobiiCalibration
         {
             // Only reachable with a selection; UpdateAnimationEditControlState disables this
             // button at index 0.
-            int cind = m_editingAnimations.IndexOf((CalibrationPointAnimationSetting)AnimationListBox.SelectedItem);
-            m_editingAnimations.Move(cind, cind - 1);
+            int index = m_editingAnimations.IndexOf((CalibrationPointAnimationSetting)AnimationListBox.SelectedItem);
+            m_editingAnimations.Move(index, index - 1);
 
             // Moving changes which neighbours exist, so the up and down buttons must be
             // re-evaluated.
@@ -87,9 +87,9 @@ namespace Bririvia.TobiiCalibration
 
         private void MoveDownAnimationButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            int cind = m_editingAnimations.IndexOf((CalibrationPointAnimationSetting)AnimationListBox.SelectedItem);
+            int index = m_editingAnimations.IndexOf((CalibrationPointAnimationSetting)AnimationListBox.SelectedItem);
             // Only reachable with a selection; the button is disabled for the last item.
-            m_editingAnimations.Move(cind, cind + 1);
+            m_editingAnimations.Move(index, index + 1);
 
             this.UpdateAnimationEditControlState();
 
@@ -117,9 +117,9 @@ namespace Bririvia.TobiiCalibration
                 SettingPanel.IsEnabled = true;
                 PreviewGrid.Opacity = 1;
                 var selectedAnimation = (CalibrationPointAnimationSetting)AnimationListBox.SelectedItem;
-                int cind = m_editingAnimations.IndexOf(selectedAnimation);
-                MoveUpAnimationButton.IsEnabled = cind > 0;
-                MoveDownAnimationButton.IsEnabled = cind < m_editingAnimations.Count - 1;
+                int index = m_editingAnimations.IndexOf(selectedAnimation);
+                MoveUpAnimationButton.IsEnabled = index > 0;
+                MoveDownAnimationButton.IsEnabled = index < m_editingAnimations.Count - 1;
             }
             else
             {

@@ -114,15 +114,15 @@ namespace Bririvia.TobiiCalibration
             string dataFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // The path is LocalApplicationData\Company\Product\CalibrationSettings.xml; each level
             // is skipped when the assembly lacks that attribute.
-            var cias = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
-            if (cias != null && cias.Length > 0)
+            var companyAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
+            if (companyAttributes != null && companyAttributes.Length > 0)
             {
-                dataFolder = System.IO.Path.Combine(dataFolder, ((AssemblyCompanyAttribute)cias[0]).Company);
+                dataFolder = System.IO.Path.Combine(dataFolder, ((AssemblyCompanyAttribute)companyAttributes[0]).Company);
             }
-            var piass = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
-            if (piass != null && piass.Length > 0)
+            var productAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+            if (productAttributes != null && productAttributes.Length > 0)
             {
-                dataFolder = System.IO.Path.Combine(dataFolder, ((AssemblyProductAttribute)piass[0]).Product);
+                dataFolder = System.IO.Path.Combine(dataFolder, ((AssemblyProductAttribute)productAttributes[0]).Product);
             }
 
             return System.IO.Path.Combine(dataFolder, CalibrationSettingManager.c_fileName);
