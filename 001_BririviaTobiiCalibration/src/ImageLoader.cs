@@ -152,15 +152,15 @@ namespace Bririvia.TobiiCalibration
                     // Keeps the aspect ratio by fitting inside the box. For example, 800x600 into
                     // 400x400 gives scales 0.5 and 0.667, so the height becomes 300 and the result
                     // is 400x300.
-                    var widthScale = (double)scaleWidth / (double)source.PixelWidth;
-                    var heightScale = (double)scaleHeight / (double)source.PixelHeight;
+                    var widthScale = (double)scaleWidth / source.PixelWidth;
+                    var heightScale = (double)scaleHeight / source.PixelHeight;
                     if(widthScale < heightScale)
                     {
-                        scaleHeight = (int)((double)source.PixelHeight * widthScale);
+                        scaleHeight = (int)(source.PixelHeight * widthScale);
                     }
                     else
                     {
-                        scaleWidth = (int)((double)source.PixelWidth * heightScale);
+                        scaleWidth = (int)(source.PixelWidth * heightScale);
                     }
                 }
             }
@@ -171,22 +171,22 @@ namespace Bririvia.TobiiCalibration
                 var factor = 1.0;
                 if(height != 0)
                 {
-                    factor = (double)height / (double)source.PixelHeight;
+                    factor = (double)height / source.PixelHeight;
                 }
-                scaleWidth = (int)((double)source.PixelWidth * factor);
+                scaleWidth = (int)(source.PixelWidth * factor);
             }
             if(scaleHeight ==0)
             {
                 var factor = 1.0;
                 if(width != 0)
                 {
-                    factor = (double)width / (double)source.PixelWidth;
+                    factor = (double)width / source.PixelWidth;
                 }
-                scaleHeight = (int)((double)source.PixelHeight * factor);
+                scaleHeight = (int)(source.PixelHeight * factor);
             }
 
-            var scaleX = (double)scaleWidth / (double)source.PixelWidth;
-            var scaleY = (double)scaleHeight / (double)source.PixelHeight;
+            var scaleX = (double)scaleWidth / source.PixelWidth;
+            var scaleY = (double)scaleHeight / source.PixelHeight;
             var trans = source;
             // The transform is skipped when the size is unchanged.
             if(scaleX != 1.0 || scaleY != 1.0)

@@ -642,8 +642,8 @@ namespace Bririvia.TobiiCalibration
                 // SDK results are matched back to setting points by rounding their 0 to 1 position
                 // to a percentage. Example: true_position 0.251 rounds to 25 and matches a point
                 // with X 25. Two settings with the same percentage share results.
-                var pointResults = results.Where(pointResult => (double)(Math.Round(pointResult.true_position.x * 100.0)) == point.X &&
-                                                                 (double)(Math.Round(pointResult.true_position.y * 100.0)) == point.Y );
+                var pointResults = results.Where(pointResult => Math.Round(pointResult.true_position.x * 100.0) == point.X &&
+                                                                 Math.Round(pointResult.true_position.y * 100.0) == point.Y );
                 var leftDest = new Point();
                 var rightDest = new Point();
                 int leftCount = 0;
@@ -1024,16 +1024,16 @@ namespace Bririvia.TobiiCalibration
                 this.CalibrationPointEllipse.Visibility = Visibility.Collapsed;
                 // The container takes the configured image size, so the Uniform-stretched image or
                 // video fits inside it. The default ellipse uses 50 by 50.
-                this.PointContainer.Width = (double)settings.ImageWidth;
-                this.PointContainer.Height = (double)settings.ImageHeight;
+                this.PointContainer.Width = settings.ImageWidth;
+                this.PointContainer.Height = settings.ImageHeight;
             }
             else if (videoLoaded)
             {
                 this.CalibrationPointImage.Visibility = Visibility.Collapsed;
                 this.VideoPlayer.Visibility = Visibility.Visible;
                 this.CalibrationPointEllipse.Visibility = Visibility.Collapsed;
-                this.PointContainer.Width = (double)settings.ImageWidth;
-                this.PointContainer.Height = (double)settings.ImageHeight;
+                this.PointContainer.Width = settings.ImageWidth;
+                this.PointContainer.Height = settings.ImageHeight;
                 this.VideoPlayer.Play();
             }
             else
@@ -1238,19 +1238,19 @@ namespace Bririvia.TobiiCalibration
             {
                 da.KeyFrames.Add(new LinearDoubleKeyFrame()
                 {
-                    KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds((double)keyframe.TimeInSecond)),
+                    KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(keyframe.TimeInSecond)),
                     Value = keyframe.Scale
                 });
 
                 da2.KeyFrames.Add(new LinearDoubleKeyFrame()
                 {
-                    KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds((double)keyframe.TimeInSecond)),
+                    KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(keyframe.TimeInSecond)),
                     Value = keyframe.Scale
                 });
 
                 da3.KeyFrames.Add(new LinearDoubleKeyFrame()
                 {
-                    KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds((double)keyframe.TimeInSecond)),
+                    KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(keyframe.TimeInSecond)),
                     Value = keyframe.Angle
                 });
             }

@@ -278,7 +278,7 @@ namespace Bririvia.TobiiCalibration.Tobii
             List<TobiiGazeCalibrationPointData> points = new List<TobiiGazeCalibrationPointData>();
             try {
                 TobiiGazeErrorCodes errorCode = TobiiGazeErrorCodes.SUCCESS;
-                calibrationTempBuffer = Marshal.AllocHGlobal(4194304 + Marshal.SizeOf(typeof(UInt32)));
+                calibrationTempBuffer = Marshal.AllocHGlobal((int)TobiigazeConstants.TOBIIGAZE_CALIBRATION_DATA_CAPACITY + Marshal.SizeOf(typeof(UInt32)));
                 TobiiSDK.tobiigaze_get_calibration(this.m_eyeXInstance, calibrationTempBuffer, ref errorCode);
                 // Without a calibration the buffer holds nothing to read, so no entries are returned.
                 if (errorCode != TobiiGazeErrorCodes.SUCCESS) {

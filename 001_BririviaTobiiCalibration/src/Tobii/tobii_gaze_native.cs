@@ -18,7 +18,7 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// TOBIIGAZE_CALIBRATION_DATA_CAPACITY, so the struct is over 4 MB and the array must hold
         /// exactly that many bytes when marshaled.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4194304)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)TobiigazeConstants.TOBIIGAZE_CALIBRATION_DATA_CAPACITY)]
         public byte[] data;
         /// <summary>
         /// Count of bytes in data that are meaningful; bytes past actual_size are padding.
@@ -55,7 +55,7 @@ namespace Bririvia.TobiiCalibration.Tobii
         /// <summary>
         /// Fixed at 256 bytes, equal to TOBIIGAZE_MAX_GAZE_DATA_EXTENSION_LENGTH.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)TobiigazeConstants.TOBIIGAZE_MAX_GAZE_DATA_EXTENSION_LENGTH)]
         public byte[] data;
         public uint actual_size;
     }
