@@ -132,7 +132,7 @@ namespace Bririvia.Keyboard
 
 		protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
 		{
-			EyeGazeClient.Instance.RomovEyeGazeClickable(this);
+			EyeGazeClient.Instance.RemoveEyeGazeClickable(this);
 			// The handlers only change Settings.Default in memory. This is where the values are
 			// written to storage.
 			Settings.Default.Save();

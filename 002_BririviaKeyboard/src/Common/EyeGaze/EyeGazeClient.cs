@@ -81,7 +81,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 			m_clickables.Add(clickable);
 		}
 
-		public void RomovEyeGazeClickable(IEyeGazeClickable clickable)
+		public void RemoveEyeGazeClickable(IEyeGazeClickable clickable)
 		{
 			m_clickables.Remove(clickable);
 		}

@@ -11,8 +11,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using Bririvia.Keyboard.Properties;
-using Tuple5 = System.Tuple<System.Windows.Point, System.Windows.Point, System.Windows.Point, double, double>;
-using HwndPos = System.Collections.Generic.List<System.Tuple<System.Windows.Point, System.Windows.Point, System.Windows.Point, double, double>>;
+using TrailPoint = System.Tuple<System.Windows.Point, System.Windows.Point, System.Windows.Point, double, double>;
+using TrailPoints = System.Collections.Generic.List<System.Tuple<System.Windows.Point, System.Windows.Point, System.Windows.Point, double, double>>;
 
 namespace Bririvia.Keyboard.Common.EyeGaze
 {
@@ -428,7 +428,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 
 		public void ShowGazePointHistory(IEnumerable<Tuple<Point, DateTime>> points, DateTime now, double maxSize, IntPtr hwndAfter)
 		{
-			var positions = new HwndPos();
+			var positions = new TrailPoints();
 			var dists = new List<Tuple<Point, double>>();
 			Geometry pathGeometry = null;
 			// Points are walked newest first, so positions[0] is the most recent gaze point and
@@ -473,11 +473,11 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 				}
 				if (positions.Count > 0)
 				{
-					var t5Prev = positions[positions.Count - 1];
-					var xDiff = pos.X - t5Prev.Item1.X;
+					var previous = positions[positions.Count - 1];
+					var xDiff = pos.X - previous.Item1.X;
 					// When xDiff is 0 the division yields ±infinity or NaN, and Math.Atan of
 					// infinity gives ±π/2.
-					var yDiff = t5Prev.Item1.Y - pos.Y;
+					var yDiff = previous.Item1.Y - pos.Y;
 					// Atan alone only covers -π/2..π/2; the xDiff < 0 branch moves the angle into
 					// the opposite half-plane so it gives the full direction from the previous
 					// point to this one. Y is flipped because screen Y grows downward.
@@ -495,7 +495,7 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 					}
 					// Item2 and Item3 are the two edge points of the ribbon, offset by the radius
 					// at right angles to the direction of travel on either side of the centre.
-					var t5Current = new Tuple5(
+					var current = new TrailPoint(
 						pos,
 						new Point(pos.X + size * Math.Cos(atan - (Math.PI / 2)), 
 							pos.Y - size * Math.Sin(atan - (Math.PI / 2))),
@@ -507,20 +507,20 @@ namespace Bririvia.Keyboard.Common.EyeGaze
 					// The previous entry is rebuilt with the new direction so its edge points lie
 					// square to the segment joining it to this point. The first entry's edges
 					// therefore only exist once a second point is added.
-					t5Prev = new Tuple5(
-						t5Prev.Item1,
-						new Point(t5Prev.Item1.X + t5Prev.Item5 * Math.Cos(atan - (Math.PI / 2)), t5Prev.Item1.Y - t5Prev.Item5 * Math.Sin(atan - (Math.PI / 2))),
-						new Point(t5Prev.Item1.X + t5Prev.Item5 * Math.Cos(atan + (Math.PI / 2)), t5Prev.Item1.Y - t5Prev.Item5 * Math.Sin(atan + (Math.PI / 2))),
+					previous = new TrailPoint(
+						previous.Item1,
+						new Point(previous.Item1.X + previous.Item5 * Math.Cos(atan - (Math.PI / 2)), previous.Item1.Y - previous.Item5 * Math.Sin(atan - (Math.PI / 2))),
+						new Point(previous.Item1.X + previous.Item5 * Math.Cos(atan + (Math.PI / 2)), previous.Item1.Y - previous.Item5 * Math.Sin(atan + (Math.PI / 2))),
 						atan,
-						t5Prev.Item5);
-					positions[positions.Count - 1] = t5Prev;
-					positions.Add(t5Current);
+						previous.Item5);
+					positions[positions.Count - 1] = previous;
+					positions.Add(current);
 				}
 				else
 				{
 					// The first kept point has no direction yet, so its edge points and angle are
 					// placeholders until the next point rewrites this entry.
-					positions.Add(new Tuple5(
+					positions.Add(new TrailPoint(
 						pos,
 						default(Point), 
 						default(Point), 
