@@ -87,7 +87,7 @@ namespace Bririvia.Keyboard.Common
 					if (string.IsNullOrEmpty(name) || ((child is FrameworkElement) && ((FrameworkElement)(object)child).Name == name))
 					{
 						//対象クラスの参照を返す
-						return (childItem)(object)child;
+						return (childItem)child;
 					}
 				}
 
@@ -362,7 +362,7 @@ namespace Bririvia.Keyboard.Common
 					// For the left modifier keys the code sends a scan code instead of a virtual
 					// key. It clears bit 0x01 (extended key) and sets 0x0008 (scancode), so the
 					// left-hand key is the one reported.
-					input.dwFlags = ((uint)keyData.Item2 & ~0x01u) | (uint)0x0008;
+					input.dwFlags = (uint)((keyData.Item2 & ~Win32Imports.KEYEVENTF.KEYEVENTF_EXTENDEDKEY) | Win32Imports.KEYEVENTF.KEYEVENTF_SCANCODE);
 				}
 				else
 				{
@@ -807,7 +807,7 @@ namespace Bririvia.Keyboard.Common
 				using (RegistryKey rKey = currentUserKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false))
 				{
 					// Registered means any non-blank value under the name, whatever path it holds.
-					registered = (string.IsNullOrWhiteSpace((string)rKey.GetValue(applicationName, "")) ? 0 : 1) != 0;
+					registered = !string.IsNullOrWhiteSpace((string)rKey.GetValue(applicationName, ""));
 				}
 			}
 			catch (System.Exception ex)
@@ -916,8 +916,7 @@ namespace Bririvia.Keyboard.Common
 				--lower_limit;
 			}
 
-			double h;
-			h = x[lower_limit + 1] - x[lower_limit];
+			double h = x[lower_limit + 1] - x[lower_limit];
 			var u = t - x[lower_limit];
 			// This is a Horner-form cubic in u = t - x[k], using the z coefficients from
 			// MakeSplineTable. At u=0 it returns y[k].
